@@ -93,6 +93,20 @@ namespace caldevo
         private static extern Int32 ZKFVM_DBGetThreshold(IntPtr handle, Int32 nParamCode, ref Int32 paramValue);
 
         /// <summary>
+        /// Pins the arrays handed to the library until the call returns, so that a garbage
+        /// collection can't move them while the library reads or writes them.
+        /// </summary>
+        private sealed class Pinned : IDisposable {
+            private readonly GCHandle[] handles;
+            public Pinned(params byte[][] arrays) {
+                handles = Array.ConvertAll(arrays, array => GCHandle.Alloc(array, GCHandleType.Pinned));
+            }
+            public void Dispose() {
+                foreach (GCHandle handle in handles) handle.Free();
+            }
+        }
+
+        /// <summary>
         /// A second call can return ZKFV_ERR_ALREADY_INIT, which is positive rather than negative.
         /// </summary>
         public static Int32 Init() {
@@ -119,14 +133,17 @@ namespace caldevo
             // size must be between 1 and the array length, so the library is never told the buffer
             // is longer than it is.
             if (null == pramValue || pramValue.Length < size || 0 >= size) return (zkfverrdef.ZKFV_ERR_INVALID_PARAM);
-            int result = ZKFVM_SetParameters(devHandle, code, Marshal.UnsafeAddrOfPinnedArrayElement(pramValue, 0), size);
-            return (result);
+            using (new Pinned(pramValue)) {
+                int result = ZKFVM_SetParameters(devHandle, code, Marshal.UnsafeAddrOfPinnedArrayElement(pramValue, 0), size);
+                return (result);
+            }
         }
         public static Int32 GetParameters(IntPtr devHandle, Int32 code, byte[] paramValue, ref Int32 size) {
             if (IntPtr.Zero == devHandle) return (zkfverrdef.ZKFV_ERR_INVALID_HANDLE);
             // size goes in as the buffer capacity and comes back as whatever the library writes
             // through the ref. paramValue must not be null, because its Length is read here.
             size = paramValue.Length;
+            using (new Pinned(paramValue))
             return (ZKFVM_GetParameters(devHandle, code, Marshal.UnsafeAddrOfPinnedArrayElement(paramValue, 0), ref size));
         }
         public static Int32 DBMergeFP(IntPtr dbHandle, byte[][] preRegTemp, byte[] regTemp, ref Int32 regTempLen) {
@@ -134,6 +151,7 @@ namespace caldevo
             // regTempLen is in/out like size in GetParameters. preRegTemp must hold at least three
             // templates, and only the first three are passed to the merge.
             regTempLen = regTemp.Length;
+            using (new Pinned(preRegTemp[0], preRegTemp[1], preRegTemp[2], regTemp))
             return (ZKFVM_MergeFP(dbHandle, Marshal.UnsafeAddrOfPinnedArrayElement(preRegTemp[0], 0), 
                 Marshal.UnsafeAddrOfPinnedArrayElement(preRegTemp[1], 0), Marshal.UnsafeAddrOfPinnedArrayElement(preRegTemp[2], 0), 
                 Marshal.UnsafeAddrOfPinnedArrayElement(regTemp, 0), ref regTempLen));
@@ -144,6 +162,7 @@ namespace caldevo
             // The image buffers are passed with their full array lengths.
             cbfpTemplate = fpTemplate.Length;
             cbfvTemplate = fvTemplate.Length;
+            using (new Pinned(fpImg, fvImg, fpTemplate, fvTemplate))
             return (ZKFVM_AcquireFingerVein(devHandle,
                 Marshal.UnsafeAddrOfPinnedArrayElement(fpImg, 0), fpImg.Length,
                 Marshal.UnsafeAddrOfPinnedArrayElement(fvImg, 0), fvImg.Length,
@@ -176,6 +195,7 @@ namespace caldevo
                 0 > fvTemplates[1].Length || 0 > fvTemplates[2].Length ||
                 0 > fpTemplate.Length)
                 return (zkfverrdef.ZKFV_ERR_INVALID_PARAM);
+            using (new Pinned(fvTemplates[0], fvTemplates[1], fvTemplates[2], fpTemplate))
             return (ZKFVM_DBAddEx(dbHandle, fid, Marshal.UnsafeAddrOfPinnedArrayElement(fvTemplates[0], 0), fvTemplates[0].Length,
                 Marshal.UnsafeAddrOfPinnedArrayElement(fvTemplates[1], 0), fvTemplates[1].Length,
                 Marshal.UnsafeAddrOfPinnedArrayElement(fvTemplates[2], 0), fvTemplates[2].Length,
@@ -194,18 +214,22 @@ namespace caldevo
             if (IntPtr.Zero == dbHandle) return (zkfverrdef.ZKFV_ERR_INVALID_HANDLE);
             // The template length is cast to an unsigned count. fid and score are written by the
             // library through the refs.
+            using (new Pinned(temp))
             return (ZKFVM_IdentifyFP(dbHandle, Marshal.UnsafeAddrOfPinnedArrayElement(temp, 0), (uint)temp.Length, ref fid, ref score));
         }
         public static Int32 DBMatchFP(IntPtr dbHandle, byte[] temp1, byte[] temp2) {
             if (IntPtr.Zero == dbHandle) return (zkfverrdef.ZKFV_ERR_INVALID_HANDLE);
+            using (new Pinned(temp1, temp2))
             return (ZKFVM_MatchFinger(dbHandle, Marshal.UnsafeAddrOfPinnedArrayElement(temp1, 0), (uint)temp1.Length, Marshal.UnsafeAddrOfPinnedArrayElement(temp2, 0), (uint)temp2.Length));
         }
         public static Int32 DBIdentifyFV(IntPtr dbHandle, byte[] temp, ref Int32 fid, ref Int32 score) {
             if (IntPtr.Zero == dbHandle) return (zkfverrdef.ZKFV_ERR_INVALID_HANDLE);
+            using (new Pinned(temp))
             return (ZKFVM_IdentifyFV(dbHandle, Marshal.UnsafeAddrOfPinnedArrayElement(temp, 0), (uint)temp.Length, ref fid, ref score));
         }
         public static Int32 DBMatchFV(IntPtr dbHandle, byte[] temp1, byte[] temp2) {
             if (IntPtr.Zero == dbHandle) return (zkfverrdef.ZKFV_ERR_INVALID_HANDLE);
+            using (new Pinned(temp1, temp2))
             return (ZKFVM_MatchFingerVein(dbHandle, Marshal.UnsafeAddrOfPinnedArrayElement(temp1, 0), (uint)temp1.Length, Marshal.UnsafeAddrOfPinnedArrayElement(temp2, 0), (uint)temp2.Length));
         }
 
@@ -215,14 +239,17 @@ namespace caldevo
         /// </summary>
         public static Int32 DBNormalHybridIdentify(IntPtr dbHandle, byte[] fptemp, byte[] fvtemp, ref Int32 fid, ref Int32 score) {
             if (IntPtr.Zero == dbHandle) return (zkfverrdef.ZKFV_ERR_INVALID_HANDLE);
+            using (new Pinned(fptemp, fvtemp))
             return (ZKFVM_NormalHybridIdentify(dbHandle, Marshal.UnsafeAddrOfPinnedArrayElement(fptemp, 0), (uint)fptemp.Length, Marshal.UnsafeAddrOfPinnedArrayElement(fvtemp, 0), (uint)fvtemp.Length, ref fid, ref score));
         }
         public static Int32 DBFakeHybridIdentify(IntPtr dbHandle, byte[] fptemp, byte[] fvtemp, ref Int32 fid, ref Int32 score) {
             if (IntPtr.Zero == dbHandle) return (zkfverrdef.ZKFV_ERR_INVALID_HANDLE);
+            using (new Pinned(fptemp, fvtemp))
             return (ZKFVM_FakeHybridIdentify(dbHandle, Marshal.UnsafeAddrOfPinnedArrayElement(fptemp, 0), (uint)fptemp.Length, Marshal.UnsafeAddrOfPinnedArrayElement(fvtemp, 0), (uint)fvtemp.Length, ref fid, ref score));
         }
         public static Int32 DBSecurityHybridIdentify(IntPtr dbHandle, byte[] fptemp, byte[] fvtemp, ref Int32 fid, ref Int32 score) {
             if (IntPtr.Zero == dbHandle) return (zkfverrdef.ZKFV_ERR_INVALID_HANDLE);
+            using (new Pinned(fptemp, fvtemp))
             return (ZKFVM_SecurityHybridIdentify(dbHandle, Marshal.UnsafeAddrOfPinnedArrayElement(fptemp, 0), (uint)fptemp.Length, Marshal.UnsafeAddrOfPinnedArrayElement(fvtemp, 0), (uint)fvtemp.Length, ref fid, ref score));
         }
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Threading;
 using Xunit;
 using static caldevo.zkfverrdef;
 
@@ -91,6 +92,17 @@ namespace caldevo.tests
             Assert.Equal(first.fv, again.fv);
             Assert.NotEqual(first.fp, other.fp);
             Assert.NotEqual(first.fv, other.fv);
+
+            // A collection that compacts the heap during a capture must not lose it; a long finger
+            // keeps the stand-in's capture busy long enough for one to run.
+            string longFinger = new string('x', 1 << 20);
+            byte[] expected = Capture(longFinger).fp;
+            bool capturing = true;
+            var collector = new Thread(() => { while (capturing) { GC.Collect(0, GCCollectionMode.Forced, true, true); Thread.Sleep(1); } });
+            collector.Start();
+            try {
+                for (int i = 0; i < 20; i++) Assert.Equal(expected, Capture(longFinger).fp);
+            } finally { capturing = false; collector.Join(); }
         }
 
         [Fact]
