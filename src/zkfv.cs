@@ -63,7 +63,7 @@ namespace caldevo
         private static extern Int32 ZKFVM_IdentifyFP(IntPtr handle, IntPtr fpTemplate, UInt32 cbTemplate, ref Int32 FID, ref Int32 score);
 
         [DllImport("libzkfv.dll")]
-        private static extern Int32 ZKFVM_IdentifyFV(IntPtr handle, IntPtr fpTemplate, UInt32 cbTemplate, ref Int32 FID, ref Int32 score);
+        private static extern Int32 ZKFVM_IdentifyFV(IntPtr handle, IntPtr fvTemplate, UInt32 cbTemplate, ref Int32 FID, ref Int32 score);
 
         [DllImport("libzkfv.dll")]
         private static extern Int32 ZKFVM_NormalHybridIdentify(IntPtr handle, IntPtr fpTemplate, UInt32 cbfpTemplate, IntPtr fvTemplate, UInt32 cbfvTemplate, ref Int32 FID, ref Int32 score);
