@@ -133,10 +133,8 @@ namespace caldevo
             // size must be between 1 and the array length, so the library is never told the buffer
             // is longer than it is.
             if (null == pramValue || pramValue.Length < size || 0 >= size) return (zkfverrdef.ZKFV_ERR_INVALID_PARAM);
-            using (new Pinned(pramValue)) {
-                int result = ZKFVM_SetParameters(devHandle, code, Marshal.UnsafeAddrOfPinnedArrayElement(pramValue, 0), size);
-                return (result);
-            }
+            using (new Pinned(pramValue))
+            return (ZKFVM_SetParameters(devHandle, code, Marshal.UnsafeAddrOfPinnedArrayElement(pramValue, 0), size));
         }
         public static Int32 GetParameters(IntPtr devHandle, Int32 code, byte[] paramValue, ref Int32 size) {
             if (IntPtr.Zero == devHandle) return (zkfverrdef.ZKFV_ERR_INVALID_HANDLE);
