@@ -177,7 +177,7 @@ namespace caldevo
         }
         /// <summary>
         /// Returns only the fingerprint count, and the finger vein count is read but dropped. With
-        /// a zero handle the result is -7, which is an error code rather than a count.
+        /// a zero handle the result is ZKFV_ERR_INVALID_HANDLE, an error code rather than a count.
         /// </summary>
         public static Int32 DBCount(IntPtr dbHandle) {
             if (IntPtr.Zero == dbHandle) return (zkfverrdef.ZKFV_ERR_INVALID_HANDLE);
